@@ -76,6 +76,7 @@ update_packages_command.SetAction(async (result, cancellation_token) =>
 	}
 });
 
-// The parsed result's exit code is returned; it carries the value the actions set through
-// Environment.ExitCode.
-return await root_command.Parse(args).InvokeAsync();
+// A completed action makes InvokeAsync return 0, so the value the actions set through
+// Environment.ExitCode is returned then; a parse error or exception keeps its own code.
+var exit_code = await root_command.Parse(args).InvokeAsync();
+return exit_code != 0 ? exit_code : Environment.ExitCode;
