@@ -9,14 +9,18 @@ namespace AiFixBuild.Tests;
 /// </summary>
 public sealed class StandInFeed
 {
-	public readonly string Directory = System.IO.Directory.CreateTempSubdirectory("aifixbuild-feed-").FullName;
+	private static readonly string Root = Directory.CreateTempSubdirectory("aifixbuild-feed-").FullName;
+
+	public readonly string FeedDirectory = Path.Combine(Root, "feed");
+
+	public readonly string PackageCache = Path.Combine(Root, "packages");
 
 	public readonly Task Packed;
 
 	public StandInFeed()
 	{
 		Packed = Cli.Wrap("dotnet")
-			.WithArguments(["pack", Path.Combine(ProgramRunner.StubsDirectory, "lr-nuget-update"), "-o", Path.Combine(Directory, "feed")])
+			.WithArguments(["pack", Path.Combine(ProgramRunner.StubsDirectory, "lr-nuget-update"), "-o", FeedDirectory])
 			.ExecuteAsync();
 	}
 
@@ -28,7 +32,7 @@ public sealed class StandInFeed
 		File.WriteAllText(Path.Combine(target_directory, "NuGet.Config"), $"""
 			<configuration>
 				<packageSources>
-					<add key="lr-nuget-update stand-in" value="{Path.Combine(Directory, "feed")}" />
+					<add key="lr-nuget-update stand-in" value="{FeedDirectory}" />
 					<add key="nuget.org" value="https://api.nuget.org/v3/index.json" />
 				</packageSources>
 			</configuration>
@@ -64,7 +68,7 @@ public class UpdatePackagesTests(StandInFeed feed) : IClassFixture<StandInFeed>
 	public async Task UpdatePackages_FolderWithoutProject_FailsWithoutStartingAgent()
 	{
 		await feed.Packed;
-		var folder = System.IO.Directory.CreateTempSubdirectory("aifixbuild-empty-").FullName;
+		var folder = Directory.CreateTempSubdirectory("aifixbuild-empty-").FullName;
 		feed.Configure(folder);
 
 		var (exit_code, output) = await RunAsync(["--working-dir", folder]);
@@ -78,5 +82,5 @@ public class UpdatePackagesTests(StandInFeed feed) : IClassFixture<StandInFeed>
 	private Task<(int ExitCode, string Output)> RunAsync(string[] options) =>
 		ProgramRunner.RunAsync(
 			["update-packages", "--agent", "claude", "--cli-path", Path.Combine(ProgramRunner.StubsDirectory, "claude"), .. options],
-			new Dictionary<string, string?> { ["NUGET_PACKAGES"] = Path.Combine(feed.Directory, "packages") });
+			new Dictionary<string, string?> { ["NUGET_PACKAGES"] = feed.PackageCache });
 }
