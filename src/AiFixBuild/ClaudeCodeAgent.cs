@@ -128,7 +128,7 @@ public sealed class ClaudeCodeAgent : ICodingAgent
 		// id; Reset clears both so the next prompt starts fresh.
 		if (_successful_executions > 0 && _session_id != null)
 		{
-			arguments.Add("--continue");
+			arguments.Add("--resume");
 			arguments.Add(_session_id);
 		}
 

@@ -60,6 +60,17 @@ public class FixBuildTests
 		Assert.Contains("Build fixed successfully.", output);
 	}
 
+	[Fact]
+	public async Task ClaudeAgent_SecondPromptAfterSuccess_ResumesSessionById()
+	{
+		Environment.SetEnvironmentVariable("ANTHROPIC_DEFAULT_OPUS_MODEL", "stand-in-model");
+		using var agent = new ClaudeCodeAgent(ProgramRunner.MakeProject(BuildingProgram), Path.Combine(ProgramRunner.StubsDirectory, "claude"));
+
+		Assert.True(await agent.PromptAsync("Build it."));
+		// The stand-in, like the CLI, takes the session id only after --resume.
+		Assert.True(await agent.PromptAsync("Build it again."));
+	}
+
 	[Theory]
 	[InlineData("Unknown agent type: 'codex'. Valid types: claude, copilot, gemini", "--agent", "codex")]
 	[InlineData("Environment variable ANTHROPIC_DEFAULT_OPUS_MODEL is not set.", "--agent", "claude")]
