@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using CliWrap;
-using CliWrap.Builders;
 
 namespace AiFixBuild;
 
@@ -141,7 +140,7 @@ public sealed class ClaudeCodeAgent : ICodingAgent
 		var command = Cli.Wrap(_claude_cli)
 			.WithArguments(arguments)
 			.WithWorkingDirectory(WorkingDirectory)
-			.WithEnvironmentVariables(env => env.Set("CLAUDECODE", null!))
+			.WithEnvironmentVariables(env => env.Set("CLAUDECODE", null))
 			.WithValidation(CommandResultValidation.None)
 			.WithStandardOutputPipe(PipeTarget.ToDelegate(HandleOutputLine))
 			.WithStandardErrorPipe(PipeTarget.ToDelegate(HandleErrorLine));
