@@ -10,8 +10,7 @@ namespace AiFixBuild;
 /// </summary>
 public sealed class GeminiAgent : ICodingAgent
 {
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private string _working_directory;
+    private readonly string _working_directory;
     private readonly string _gemini_cli;
     /// <summary>
     /// Holds the full text of the current assistant message so each streamed event prints only what
