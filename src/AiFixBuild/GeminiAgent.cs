@@ -58,7 +58,7 @@ public sealed class GeminiAgent : ICodingAgent
     public async Task<bool> PromptAsync(string prompt, CancellationToken cancellation_token = default)
     {
         // Prompt is passed as one argument, so spaces and quotes in it need no escaping.
-        var arguments = new List<string>(4)
+        var arguments = new List<string>
         {
             prompt,
             "--output-format",

@@ -56,7 +56,7 @@ public sealed class UpdatePackagesTask
     private async Task<bool> RunNugetUpdateAsync(string? filter, CancellationToken cancellation_token)
     {
         // Runs lr-nuget-update through dnx; -y comes first so dnx does not stop for confirmation.
-        var arguments = new List<string>(3)
+        var arguments = new List<string>
         {
             "-y",
             "lr-nuget-update",
